@@ -1,0 +1,9 @@
+namespace Elnolin.DeviceOperations
+{
+	public enum ScanResult
+	{
+		Failed,
+		Aborted,
+		Succeeded
+	}
+}

@@ -1,0 +1,17 @@
+namespace Elnolin.DeviceOperations
+{
+    public class StartTaskResult
+    {
+        public StartTaskResultType ResultType
+        {
+            get;
+            set;
+        }
+
+        public DeviceTask Task
+        {
+            get;
+            set;
+        }
+    }
+}
