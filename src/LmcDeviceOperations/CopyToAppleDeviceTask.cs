@@ -5,7 +5,6 @@ namespace Elnolin.DeviceOperations
   using System.Diagnostics.CodeAnalysis;
   using System.IO;
 
-  using Nero.DesktopClient;
   using Nero.DeviceManagerLibrary;
   using Nero.Framework.MediaLibrary.Helper;
   using NMDataServicesLib;

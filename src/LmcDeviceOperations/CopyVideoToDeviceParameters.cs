@@ -5,7 +5,6 @@ namespace Elnolin.DeviceOperations
   using System.IO;
   using System.Runtime.InteropServices;
 
-  using Nero.DesktopClient;
   using Nero.Framework.MediaLibrary.Helper;
   using Nero.Framework.SmmBasics;
   using Nero.Framework.SmmContracts;
@@ -30,7 +29,7 @@ namespace Elnolin.DeviceOperations
     {
       get
       {
-        if (transcodeResolution == TranscodeResolution.NoTranscode)
+        if (transcodeResolution == TranscodeResolution.Origin)
         {
           return string.Empty;
         }
@@ -331,7 +330,7 @@ namespace Elnolin.DeviceOperations
 
     public override void OnTaskStarted()
     {
-      if (transcodeResolution == TranscodeResolution.NoTranscode)
+      if (transcodeResolution == TranscodeResolution.Origin)
         return;
 
       if (this.isHighQualityEnabled)

@@ -205,12 +205,12 @@ namespace Elnolin.DeviceOperations
 
           if (folder != null && folder.IndexedFolder != null && folder.IndexedFolder.FolderPath != null)
           {
-            if ((folder.IndexedFolder.FolderPath.TrimEnd('\\') == sourceFilePath.TrimEnd('\\')) ||
-                      sourceFilePath.TrimEnd('\\').StartsWith(folder.IndexedFolder.FolderPath.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            if ((folder.IndexedFolder.FolderPath.TrimEnd(Path.DirectorySeparatorChar) == sourceFilePath.TrimEnd(Path.DirectorySeparatorChar)) ||
+                      sourceFilePath.TrimEnd(Path.DirectorySeparatorChar).StartsWith(folder.IndexedFolder.FolderPath.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             {
-              int index = folder.IndexedFolder.FolderPath.TrimEnd('\\').LastIndexOf('\\');
+              int index = folder.IndexedFolder.FolderPath.TrimEnd(Path.DirectorySeparatorChar).LastIndexOf(Path.DirectorySeparatorChar);
               retainSubFolder = sourceFilePath.Substring(index + 1);
-              retainSubFolder = retainSubFolder.Replace('\\', '/');
+              retainSubFolder = retainSubFolder.Replace(Path.DirectorySeparatorChar, '/');
 
               if (retainSubFolder.Length > 1 && retainSubFolder[1] == ':')
               {
@@ -485,7 +485,7 @@ namespace Elnolin.DeviceOperations
       // Get temp file.
       Uri tempUri = new Uri(Path.Combine(DeviceOperationHelper.GenerateTempFolder(), operatingItem.FileName + operatingItem.Extension));
 
-      CopyResult copyResult = DeviceOperationHelper.Copy(operatingItem.Device, operatingItem.Uri, tempUri);
+      CopyResult copyResult = DeviceOperationHelper.Copy(operatingItem.Device, operatingItem.Uri, tempUri, operatingItem.MediaItem, 0, null);
 
       if (copyResult.Result == ItemResult.Succeeded)
       {

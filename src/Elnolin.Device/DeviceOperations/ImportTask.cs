@@ -15,6 +15,7 @@ using Elnolin.Sdk.Helper;
 using Elnolin.Sdk.ViewModels;
 
 using File = Nero.Framework.MediaLibrary.File;
+using ElnolinDeviceType = Nero.DeviceManagerLibrary.DeviceType;
 using System.Diagnostics;
 using Nero.Framework.MediaLibrary.Helper;
 using Nero.MediaLibrary;
@@ -483,7 +484,8 @@ namespace Elnolin.DeviceOperations
                 return path.Substring(0, 1).ToUpper(CultureInfo.InvariantCulture);
             }
 
-            return " ";
+            // Mono leaves the system directory empty: the system partition is then the root.
+            return string.IsNullOrEmpty(Environment.SystemDirectory) ? "/" : " ";
         }
 
         #endregion

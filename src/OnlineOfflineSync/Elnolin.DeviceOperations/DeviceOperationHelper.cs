@@ -6,15 +6,11 @@ namespace Elnolin.DeviceOperations
     using System.Linq;
     using System.IO;
     using NMDataServicesLib;
-    using NMDataServiceOption;
     using Nero.DeviceManagerLibrary;
     using Nero.Framework.SmmBasics;
     using Nero.Framework.MediaLibrary;
     using Nero.Framework.MediaLibrary.Helper;
-    using Nero.Framework.MediaLibrary.Helper.EntityHelper;
     using Nero.Framework.SmmContracts.MediaLibrary;
-    using Nero.Framework.SmmApplication.PathHelper;
-    using Nero.Framework.SmmContracts.Library;
     using NMTTranscoderLib;
     using Nero.MediaLibrary;
     using System.Globalization;

@@ -8,7 +8,6 @@ namespace Elnolin.DeviceOperations
     using Nero.DeviceManagerLibrary;
     using Nero.Framework.MediaLibrary.Helper;
     using Nero.Framework.SmmBasics;
-    using TaskStatus = Nero.Framework.SmmBasics.TaskStatus;
 
     public abstract class DeviceTask : Task
     {
@@ -115,7 +114,7 @@ namespace Elnolin.DeviceOperations
             OnCancel();
             foreach (IOperatingMediaItem item in operatingItems.Reverse())
             {
-                if (item.Result != ItemResult.None)
+                if (item.Result != ItemResult.Unspecified)
                 {
                     break;
                 }

@@ -359,7 +359,7 @@ namespace Elnolin.DeviceOperations
                 }
 
                 // Build the target uri only for direct transcoding performed
-                if (this.TargetDevice.DeviceType == DeviceType.DlnaCEcp)
+                if (this.TargetDevice.DeviceType == Nero.DeviceManagerLibrary.DeviceType.DlnaCEcp)
                 {
                     this.TargetUri = new Uri(
                         this.TargetUri,

@@ -122,7 +122,7 @@ namespace Elnolin.DeviceOperations
                 {
                     if (operatingItem.MediaKind == Nero.Framework.SmmContracts.MediaLibrary.MediaKind.Video)
                     {
-                        if (videoTranscoding == VideoTranscoding.DoNotChange)
+                        if (videoTranscoding == VideoTranscoding.Origin)
                         {
                             return null;
                         }
@@ -641,7 +641,7 @@ namespace Elnolin.DeviceOperations
 
         public override void OnTaskStarted()
         {
-            if (videoTranscoding == VideoTranscoding.DoNotChange)
+            if (videoTranscoding == VideoTranscoding.Origin)
             {
                 return;
             }

@@ -28,7 +28,7 @@ namespace Elnolin.DeviceOperations
         private object originSettings;
 
         public ImportScanTask(ImportScanSettings settings)
-            : base(null)
+            : base(new IOperatingMediaItem[0], null)
         {
             if (settings == null || settings.DeviceItem == null)
             {
@@ -47,7 +47,7 @@ namespace Elnolin.DeviceOperations
 
         protected override bool ProcessChunk()
         {
-            ReportStatus(TaskStatus.Started);
+            ReportStatus(TaskStatus.Started, null);
             if (TargetDevice != null && !shouldCancel)
             {
                 StartScanning(TargetDevice);
@@ -55,16 +55,16 @@ namespace Elnolin.DeviceOperations
 
             if (!shouldCancel)
             {
-                ReportStatus(TaskStatus.Finished);
+                ReportStatus(TaskStatus.Finished, null);
             }
 
             return false;
         }
 
-        public override void Cancel()
+        public override void Cancel(bool isDisplayResult)
         {
             shouldCancel = true;
-            ReportStatus(TaskStatus.Finished);
+            ReportStatus(TaskStatus.Finished, null);
         }
 
         [SuppressMessage("Microsoft.Globalization", "CA1307:SpecifyStringComparison", MessageId = "System.String.StartsWith(System.String)")]

@@ -2,9 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Nero.DeviceManagerLibrary;
-using Nfx.Smm.Contracts.MediaIntegration;
-using Toolkit.MediaInfo;
-using Toolkit.Framework;
 
 namespace Elnolin.DeviceOperations
 {

@@ -40,7 +40,8 @@ namespace Elnolin.DeviceOperations
       {
         {OperationType.Copy, new DeviceTransaction(OperationType.Copy)},
         {OperationType.Delete, new DeviceTransaction(OperationType.Delete)},
-        {OperationType.Import, new DeviceTransaction(OperationType.Import)}
+        {OperationType.Import, new DeviceTransaction(OperationType.Import)},
+        {OperationType.ImportScan, new ImportScanTaskDeviceTransaction(OperationType.ImportScan)}
       };
     }
 

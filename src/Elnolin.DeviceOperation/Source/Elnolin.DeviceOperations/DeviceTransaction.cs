@@ -146,11 +146,11 @@ namespace Elnolin.DeviceOperations
 
       switch (overwriteType)
       {
-        case OverwriteType.Skip:
+        case OverwriteType.SkipAll:
         case OverwriteType.SkipOne:
           return false;
 
-        case OverwriteType.Overwrite:
+        case OverwriteType.OverwriteAll:
         case OverwriteType.OverwriteOne:
           return true;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TaskStatus = Nero.Framework.SmmContracts.TaskStatus;
 
 namespace Elnolin.DeviceOperations
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TaskStatus = Nero.Framework.SmmContracts.TaskStatus;
 
 namespace Elnolin.DeviceOperations
 {

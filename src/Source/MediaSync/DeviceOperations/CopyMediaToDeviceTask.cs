@@ -8,7 +8,6 @@ namespace Elnolin.DeviceOperations
     using System.Linq;
 
     using Nero.DeviceManagerLibrary;
-    using Nero.ExceptionHandling;
     using Nero.Framework.MediaLibrary;
     using Nero.Framework.MediaLibrary.Helper;
     using Nero.Library;
@@ -17,11 +16,8 @@ namespace Elnolin.DeviceOperations
     using Nero.Framework.SmmBasics.Extensions;
     using Nero.Framework.SmmContracts;
     using Nero.Framework.SmmContracts.MediaLibrary;
-    using FileSystemItem;
 
-    using Elnolin.Properties;
     using Elnolin.Sdk.ViewModels;
-    using Elnolin.Sdk.Views.Base.Commands;
 
     using DesktopClientLib;
 

@@ -12,7 +12,8 @@ namespace Elnolin.DeviceOperations
         Unknown,
         Copy,
         Delete,
-        Import
+        Import,
+        ImportScan
     }
 
     public enum OverwriteType
