@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Elnolin.DeviceOperations;
+using MediaFile = Nero.Framework.MediaLibrary.File;
+using Nero.MediaLibrary;
+using Xunit;
+
+namespace Elnolin.DeviceOperations.Tests
+{
+    public class ImportTaskTests
+    {
+        [Fact]
+        public void ImportsDeviceFilesIntoTheTargetFolderAndTheLocalLibrary()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                var target = Directory.CreateDirectory(Path.Combine(sandbox.Root, "target")).FullName;
+                var uris = new[] { sandbox.AddDeviceFile("DCIM/import photo.jpg", 70000), sandbox.AddDeviceFile("Music/import song.mp3", 90000) };
+                var items = uris.Select(uri => DeviceOperationHelper.CreateOperatingItem(uri, sandbox.Device)).ToList();
+                var reasons = new List<TransactionChangedReason>();
+                var progress = new List<int>();
+                var transaction = DeviceTaskManager.Instance.Transactions[OperationType.Import];
+                EventHandler<TransactionEventArgs> changed = (sender, e) => reasons.Add(e.Reason);
+                EventHandler<TransactionProgressEventArgs> progressed = (sender, e) => progress.Add(e.TotalProgress);
+                ImportTaskEventArgs completed = null;
+                EventHandler<ImportTaskEventArgs> imported = (sender, e) => completed = e;
+                transaction.TransactionChanged += changed;
+                transaction.ProgressChanged += progressed;
+                DeviceTaskManager.Instance.ImportCompleted += imported;
+                try
+                {
+                    var settings = new ImportTaskSettings
+                    {
+                        OperationType = OperationType.Import,
+                        GenerateTargetFileNameAction = (device, kind, key) => target
+                    };
+
+                    Assert.Equal(StartTaskResultType.Succeeded, DeviceTaskManager.Instance.StartCopyToLocal(items, settings));
+                    Sandbox.WaitFor(OperationType.Import);
+                }
+                finally
+                {
+                    transaction.TransactionChanged -= changed;
+                    transaction.ProgressChanged -= progressed;
+                    DeviceTaskManager.Instance.ImportCompleted -= imported;
+                }
+
+                Assert.All(items, item => Assert.Equal(ItemResult.Succeeded, item.Result));
+                Assert.Equal(File.ReadAllBytes(sandbox.DevicePath(uris[0])), File.ReadAllBytes(Path.Combine(target, "import photo.jpg")));
+                Assert.Equal(Path.Combine(target, "import song.mp3"), items[1].ResultFile.LocalPath);
+                Assert.Equal(new[] { TransactionChangedReason.Started, TransactionChangedReason.TaskChanged, TransactionChangedReason.Finished }, reasons.ToArray());
+                Assert.Equal(100, progress.Last());
+                Assert.Equal(new[] { "import%20photo", "import%20song" }, completed.ImportedFiles.Cast<MediaFile>().Select(file => file.FileName));
+                var inLibrary = MediaLibraries.LocalLibrary.Invoke(library => library.Entities.File.Where(file => file.Uri.LocalPath.StartsWith(target)).ToList(), System.Windows.Threading.DispatcherPriority.Normal);
+                Assert.Equal(2, inLibrary.Count);
+                Assert.All(inLibrary, file => Assert.True(file.PKFile > 0));
+            }
+        }
+    }
+}
