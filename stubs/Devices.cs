@@ -23,14 +23,14 @@ namespace Nero.DeviceManagerLibrary
         Ipad
     }
 
+    /// <summary>
+    /// The transfer errors; their values are the item results they stand for.
+    /// </summary>
     public enum MediaTransferErrorCode
     {
+        MTE_Canceled = 4,
         UnspecifiedError = 5,
-        MTE_Unspecified = UnspecifiedError,
-        Canceled = 4,
-        MTE_Canceled = Canceled,
-        Transcoding = 6,
-        MTE_Transcoding = Transcoding,
+        MTE_Transcoding = 6,
         AccessDenied = 7,
         MTE_AccessDenied = AccessDenied,
         FileNotFound = 8,
@@ -286,7 +286,7 @@ namespace Nero.DeviceManagerLibrary
                 File.Delete(to);
                 var canceled = ex is COMException;
                 throw new MediaTransferException(
-                    canceled ? MediaTransferErrorCode.Canceled : MediaTransferErrorCode.AccessDenied, ex.Message, ex);
+                    canceled ? MediaTransferErrorCode.MTE_Canceled : MediaTransferErrorCode.AccessDenied, ex.Message, ex);
             }
 
             return target.IsFile ? to : target.AbsoluteUri;
