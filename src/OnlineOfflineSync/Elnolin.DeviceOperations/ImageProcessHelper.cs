@@ -60,7 +60,7 @@ namespace Elnolin.DeviceOperations
             }
             else
             {
-                if (targetWidth > sourceWidth)
+                if (targetWidth >= sourceWidth)
                 {
                     tobeSize.Width = (int)((sourceWidth / heightscale));
                     tobeSize.Height = targetHeight;
