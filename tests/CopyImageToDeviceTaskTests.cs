@@ -27,7 +27,7 @@ namespace Elnolin.DeviceOperations.Tests
                 var text = source.AddDeviceFile("DCIM/convert notes.bmp", 500);
                 File.WriteAllText(source.DevicePath(text), "not a picture");
                 uris.Add(text);
-                var files = Import(source, uris);
+                var files = source.ImportToLocalLibrary(source.LocalFolder, uris);
                 var tempFolders = TempFolders();
 
                 var converted = Copy(jpgDevice.Device, files, true);
@@ -85,28 +85,6 @@ namespace Elnolin.DeviceOperations.Tests
             }
 
             return uri;
-        }
-
-        /// <summary>
-        /// Imports the device files into the local library as the program does and returns their entities in order.
-        /// </summary>
-        private static List<MediaFile> Import(Sandbox sandbox, IEnumerable<Uri> uris)
-        {
-            var imported = new List<MediaFile>();
-            EventHandler<ImportTaskEventArgs> completed = (sender, e) => imported.AddRange(e.ImportedFiles.Cast<MediaFile>());
-            DeviceTaskManager.Instance.ImportCompleted += completed;
-            try
-            {
-                var settings = new ImportTaskSettings { OperationType = OperationType.Import, GenerateTargetFileNameAction = (device, kind, key) => sandbox.LocalFolder };
-                DeviceTaskManager.Instance.StartCopyToLocal(uris.Select(uri => DeviceOperationHelper.CreateOperatingItem(uri, sandbox.Device)).ToList(), settings);
-                Sandbox.WaitFor(OperationType.Import);
-            }
-            finally
-            {
-                DeviceTaskManager.Instance.ImportCompleted -= completed;
-            }
-
-            return uris.Select(uri => imported.Single(file => file.Uri.LocalPath == Path.Combine(sandbox.LocalFolder, Path.GetFileName(sandbox.DevicePath(uri))))).ToList();
         }
 
         private static List<IOperatingMediaItem> Copy(DeviceItem device, IEnumerable<MediaFile> files, bool isJpg)

@@ -165,15 +165,9 @@ namespace Elnolin.DeviceOperations.Tests
         /// </summary>
         private static List<MediaFile> ImportLocal(Sandbox sandbox, string folder, params (string Name, int Size)[] files)
         {
-            var items = files.Select(file => DeviceOperationHelper.CreateOperatingItem(sandbox.AddDeviceFile("Import/" + file.Name, file.Size), sandbox.Device)).ToList();
-            Directory.CreateDirectory(folder);
-            var settings = new ImportTaskSettings { OperationType = OperationType.Import, GenerateTargetFileNameAction = (device, kind, key) => folder };
-            Assert.Equal(StartTaskResultType.Succeeded, DeviceTaskManager.Instance.StartCopyToLocal(items, settings));
-            Sandbox.WaitFor(OperationType.Import);
+            var entities = sandbox.ImportToLocalLibrary(folder, files.Select(file => sandbox.AddDeviceFile("Import/" + file.Name, file.Size)).ToList());
             Directory.Delete(Path.Combine(sandbox.VolumeFolder, "Import"), true);
-            var paths = items.Select(item => item.ResultFile.LocalPath).ToList();
-            var entities = MediaLibraries.LocalLibrary.Invoke(library => library.Entities.File.Where(file => paths.Contains(file.Uri.LocalPath)).ToList(), DispatcherPriority.Normal);
-            return paths.Select(path => entities.Single(file => file.Uri.LocalPath == path)).ToList();
+            return entities;
         }
 
         private static IOperatingMediaItem Item(MediaFile file)

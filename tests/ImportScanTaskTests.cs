@@ -92,12 +92,7 @@ namespace Elnolin.DeviceOperations.Tests
             // A name of its own: the import skips a file whose name and size the library already holds.
             var imported = sandbox.AddDeviceFile("DCIM/Camera/" + Path.GetFileName(sandbox.Root) + ".jpg", 65000);
 
-            var target = Directory.CreateDirectory(Path.Combine(sandbox.Root, "target")).FullName;
-            var settings = new ImportTaskSettings { OperationType = OperationType.Import, GenerateTargetFileNameAction = (device, kind, key) => target };
-            var items = new[] { DeviceOperationHelper.CreateOperatingItem(imported, sandbox.Device) };
-            Assert.Equal(StartTaskResultType.Succeeded, DeviceTaskManager.Instance.StartCopyToLocal(items, settings));
-            Sandbox.WaitFor(OperationType.Import);
-            Assert.Equal(ItemResult.Succeeded, items[0].Result);
+            sandbox.ImportToLocalLibrary(Path.Combine(sandbox.Root, "target"), new[] { imported });
             return sandbox;
         }
 

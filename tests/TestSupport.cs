@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Threading;
 using Elnolin.DeviceOperations;
 using Nero.DeviceManagerLibrary;
+using Nero.MediaLibrary;
 using Xunit;
+using MediaFile = Nero.Framework.MediaLibrary.File;
 
 // The tests share DeviceTaskManager.Instance and the media libraries: they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -53,6 +57,21 @@ namespace Elnolin.DeviceOperations.Tests
         {
             var relative = Uri.UnescapeDataString(deviceUri.AbsoluteUri.Substring(Device.CurrentVolumeInfo.Uri.AbsoluteUri.Length));
             return Path.Combine(VolumeFolder, relative);
+        }
+
+        /// <summary>
+        /// Imports device files into a local folder as the program fills its local library; returns their entities in order.
+        /// </summary>
+        public List<MediaFile> ImportToLocalLibrary(string folder, IEnumerable<Uri> uris)
+        {
+            var items = uris.Select(uri => DeviceOperationHelper.CreateOperatingItem(uri, Device)).ToList();
+            Directory.CreateDirectory(folder);
+            var settings = new ImportTaskSettings { OperationType = OperationType.Import, GenerateTargetFileNameAction = (device, kind, key) => folder };
+            Assert.Equal(StartTaskResultType.Succeeded, DeviceTaskManager.Instance.StartCopyToLocal(items, settings));
+            WaitFor(OperationType.Import);
+            var paths = items.Select(item => item.ResultFile.LocalPath).ToList();
+            var entities = MediaLibraries.LocalLibrary.Invoke(library => library.Entities.File.Where(file => paths.Contains(file.Uri.LocalPath)).ToList(), DispatcherPriority.Normal);
+            return paths.Select(path => entities.Single(file => file.Uri.LocalPath == path)).ToList();
         }
 
         public static void WriteFile(string path, int size)
