@@ -26,12 +26,9 @@ namespace Nero.Framework.SmmBasics
     {
         protected Task(TaskPriority priority)
         {
-            this.Priority = priority;
         }
 
         public event EventHandler<TaskCompletedEventArgs> Completed;
-
-        public TaskPriority Priority { get; private set; }
 
         public TaskScheduler Owner { get; internal set; }
 
