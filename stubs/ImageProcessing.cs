@@ -1,5 +1,6 @@
 // Stands in for the image processing COM type library (ImageProcessLib) and for the image types of the
-// Nero.Library framework: ImageEditOperation (its COM operation factory is not installed),
+// Nero.Library framework: ImageEditOperation (its COM operation factory hands out only a plain resize
+// operation that holds its settings; any other operation is not registered),
 // ImageManager (a working replacement over System.Drawing) and FileOperations.
 
 namespace ImageProcessLib
@@ -50,7 +51,19 @@ namespace Nero.Library
         {
             public static INMImageOperation CreateOperation(string operationId)
             {
+                if (operationId == "Image.Operation.Resize.{CAED5A4E-31D8-4c35-AB97-857102300D2C}")
+                {
+                    return new ResizeImageOperation();
+                }
+
                 throw new COMException("Class not registered", unchecked((int)0x80040154));
+            }
+
+            private sealed class ResizeImageOperation : INMImageOperationResize
+            {
+                public bool KeepAspectRatio { get; set; }
+
+                public tagSIZE Resolution { get; set; }
             }
         }
     }
