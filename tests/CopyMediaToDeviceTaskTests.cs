@@ -8,6 +8,7 @@ using Elnolin.IndexingManager;
 using Elnolin.Sdk.ViewModels;
 using MediaFile = Nero.Framework.MediaLibrary.File;
 using Library = Nero.Framework.MediaLibrary.MediaLibrary;
+using Nero.Framework.SmmContracts.MediaLibrary;
 using Nero.MediaLibrary;
 using Xunit;
 
@@ -156,6 +157,51 @@ namespace Elnolin.DeviceOperations.Tests
 
                 Assert.All(items, item => Assert.Equal((expected, reason), (item.Result, item.TranscodingResult)));
                 Assert.Empty(Directory.GetFileSystemEntries(sandbox.VolumeFolder));
+            }
+        }
+
+        [Fact]
+        public void TranscoderAdapterWithoutATranscoderDoesNothingAndAnswersItsDefaults()
+        {
+            // The engine is not installed, so Create leaves no transcoder.
+            var adapter = new TranscoderAdapter { MediaKind = MediaKind.Video };
+            adapter.Create(0, false);
+            Assert.Null(Record.Exception(() =>
+            {
+                adapter.TargetConfiguration(Path.GetTempPath());
+                adapter.SetProfilePath();
+                adapter.ProfileConfiguration(null);
+                adapter.SetNormalizeFactor(0.5);
+            }));
+            Assert.Equal(string.Empty, adapter.OutputFileName);
+            Assert.Equal(0, adapter.NormalizeFactor);
+        }
+
+        [Fact]
+        public void FindsTheProfileFileEachTimeAndFailsTheItemWhenTheEngineCannotBeCreated()
+        {
+            var profiles = AppDomain.CurrentDomain.BaseDirectory + "SMC\\NeroDigitalProfiles.xml";
+            File.WriteAllText(profiles, "<Profiles />");
+            try
+            {
+                var adapter = new TranscoderAdapter();
+                Assert.True(adapter.IsNeroDigitalProfileExisting("mtp://device/"));
+                Assert.True(adapter.IsNeroDigitalProfileExisting("mtp://device/"));
+
+                using (var sandbox = new Sandbox())
+                {
+                    var item = DeviceOperationHelper.CreateOperatingItem(new Uri(sandbox.AddLocalFile("normalize.wav", 1000)), null);
+                    using (var transcoder = new Transcoder(item, sandbox.Device, sandbox.Device.CurrentVolumeInfo.Uri, null, new TranscoderInfo(".mp3", "MP3", null), false, true))
+                    {
+                        transcoder.Start(true);
+                        Assert.True(System.Threading.Tasks.Task.Run(() => transcoder.WaitTranscodingFinished()).Wait(TimeSpan.FromSeconds(30)), "the transcoder was waited for forever");
+                        Assert.Equal(ItemResult.TranscodingFailed, item.Result);
+                    }
+                }
+            }
+            finally
+            {
+                File.Delete(profiles);
             }
         }
 

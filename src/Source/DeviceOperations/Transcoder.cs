@@ -384,9 +384,12 @@ namespace Elnolin.DeviceOperations
                         this.transcoderFinished = null;
                     }
 
-                    this.transcodeAdapter.Run();
-
                     this.transcoderFinished = new AutoResetEvent(false);
+
+                    if (!this.transcodeAdapter.Run())
+                    {
+                        this.SetTranscodingFinished(false, NMT_ErrorCode.NMT_Error_Failed, NMT_PROGRESS_JOBSTATE.NMT_JOB_FAILED);
+                    }
                 }
             }
         }

@@ -13,6 +13,7 @@ namespace Elnolin.DeviceOperations
     using NMCoFoundationLib;
     
     using Nero.Framework.MediaLibrary.Helper;
+    using Nero.MediaLibrary.Interop;
 
     #endregion
 
@@ -67,6 +68,7 @@ namespace Elnolin.DeviceOperations
                 finally
                 {
                     Marshal.ReleaseComObject(this.transcoder);
+                    this.transcoder = null;
                 }
             }
         }
@@ -303,8 +305,8 @@ namespace Elnolin.DeviceOperations
             }
             finally
             {
-                Marshal.ReleaseComObject(transcoderTarget);
-                Marshal.ReleaseComObject(folderPath);
+                transcoderTarget.IfNotNullInvoke(Marshal.ReleaseComObject);
+                folderPath.IfNotNullInvoke(Marshal.ReleaseComObject);
             }
         }
 
@@ -334,8 +336,8 @@ namespace Elnolin.DeviceOperations
             }
             finally
             {
-                Marshal.ReleaseComObject(configId);
-                Marshal.ReleaseComObject(options);
+                configId.IfNotNullInvoke(Marshal.ReleaseComObject);
+                options.IfNotNullInvoke(Marshal.ReleaseComObject);
             }
         }
 
@@ -384,9 +386,9 @@ namespace Elnolin.DeviceOperations
             }
             finally
             {
-                Marshal.ReleaseComObject(rootItemConfigurator);
-                Marshal.ReleaseComObject(childItemConfigurator);
-                Marshal.ReleaseComObject(options);
+                rootItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                childItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                options.IfNotNullInvoke(Marshal.ReleaseComObject);
             }
         }
 
@@ -498,10 +500,10 @@ namespace Elnolin.DeviceOperations
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(rootItemConfigurator);
-                    Marshal.ReleaseComObject(childItemConfigurator);
-                    Marshal.ReleaseComObject(options);
-                    Marshal.ReleaseComObject(setOutput);
+                    rootItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    childItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    options.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    setOutput.IfNotNullInvoke(Marshal.ReleaseComObject);
                 }
 
                 return strFilePath;
@@ -541,10 +543,10 @@ namespace Elnolin.DeviceOperations
             }
             finally
             {
-                Marshal.ReleaseComObject(rootItemConfigurator);
-                Marshal.ReleaseComObject(childItemConfigurator);
-                Marshal.ReleaseComObject(options);
-                Marshal.ReleaseComObject(setOutput);
+                rootItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                childItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                options.IfNotNullInvoke(Marshal.ReleaseComObject);
+                setOutput.IfNotNullInvoke(Marshal.ReleaseComObject);
             }
         }
 
@@ -583,11 +585,11 @@ namespace Elnolin.DeviceOperations
             }
             finally
             {
-                Marshal.ReleaseComObject(rootItemConfigurator);
-                Marshal.ReleaseComObject(childItemConfigurator);
-                Marshal.ReleaseComObject(options);
-                Marshal.ReleaseComObject(editMetaData);
-                Marshal.ReleaseComObject(metaData);
+                rootItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                childItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                options.IfNotNullInvoke(Marshal.ReleaseComObject);
+                editMetaData.IfNotNullInvoke(Marshal.ReleaseComObject);
+                metaData.IfNotNullInvoke(Marshal.ReleaseComObject);
             }
         }
 
@@ -627,10 +629,10 @@ namespace Elnolin.DeviceOperations
             }
             finally
             {
-                Marshal.ReleaseComObject(rootItemConfigurator);
-                Marshal.ReleaseComObject(childItemConfigurator);
-                Marshal.ReleaseComObject(options);
-                Marshal.ReleaseComObject(normalize);
+                rootItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                childItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                options.IfNotNullInvoke(Marshal.ReleaseComObject);
+                normalize.IfNotNullInvoke(Marshal.ReleaseComObject);
             }
         }
 
@@ -682,10 +684,10 @@ namespace Elnolin.DeviceOperations
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(rootItemConfigurator);
-                    Marshal.ReleaseComObject(childItemConfigurator);
-                    Marshal.ReleaseComObject(options);
-                    Marshal.ReleaseComObject(audio);
+                    rootItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    childItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    options.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    audio.IfNotNullInvoke(Marshal.ReleaseComObject);
                 }
 
                 return normalizeFactor;
@@ -743,10 +745,11 @@ namespace Elnolin.DeviceOperations
         /// <summary>
         /// Starts this instance.
         /// </summary>
+        /// <returns><c>true</c> if the transcoder was started; otherwise, <c>false</c>.</returns>
         [SuppressMessage(
     "Microsoft.Design",
     "CA1031:DoNotCatchGeneralExceptionTypes")]
-        public void Run()
+        public bool Run()
         {
             try
             {
@@ -794,12 +797,15 @@ namespace Elnolin.DeviceOperations
                         }
                     }
                     this.transcoder.StartTranscoder();
+                    return true;
                 }
             }
             catch (Exception ex)
             {
                 MHStackTrace.Instance.Trace(ex);
             }
+
+            return false;
         }
 
         /// <summary>
@@ -915,10 +921,10 @@ namespace Elnolin.DeviceOperations
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(rootItemConfigurator);
-                    Marshal.ReleaseComObject(childItemConfigurator);
-                    Marshal.ReleaseComObject(option);
-                    Marshal.ReleaseComObject(estimateSize);
+                    rootItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    childItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    option.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    estimateSize.IfNotNullInvoke(Marshal.ReleaseComObject);
                 }
 
                 return outputSize;
@@ -963,16 +969,17 @@ namespace Elnolin.DeviceOperations
             try
             {
                 int start2find = target.IndexOf("psp://", 0, StringComparison.CurrentCulture);
+                string profileFile = path2profiles;
                 if (path2profiles.Length > 0 && start2find != -1)
                 {
-                    path2profiles += strProfilePSP;
+                    profileFile += strProfilePSP;
                 }
                 else if (path2profiles.Length > 0)
                 {
-                    path2profiles += strProfileNormal;
+                    profileFile += strProfileNormal;
                 }
 
-                isPSP = File.Exists(path2profiles);
+                isPSP = File.Exists(profileFile);
             }
             catch (Exception ex)
             {
@@ -1094,11 +1101,11 @@ namespace Elnolin.DeviceOperations
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(rootItemConfigurator);
-                    Marshal.ReleaseComObject(childItemConfigurator);
-                    Marshal.ReleaseComObject(options);
-                    Marshal.ReleaseComObject(editMetaData);
-                    Marshal.ReleaseComObject(metaData);
+                    rootItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    childItemConfigurator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    options.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    editMetaData.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    metaData.IfNotNullInvoke(Marshal.ReleaseComObject);
                 }
 
                 return title;
