@@ -89,6 +89,26 @@ namespace Elnolin.DeviceOperations.Tests
         }
 
         [Fact]
+        public void OverwritesATakenNameFromTheTemporaryCopy()
+        {
+            using (var sandbox = new Sandbox())
+            {
+                var uri = sandbox.AddDeviceFile("DCIM/fromtemporary.jpg", 60000);
+                var taken = sandbox.AddLocalFile("fromtemporary.jpg", 10);
+                var temporary = Directory.CreateDirectory(Path.Combine(sandbox.Root, "temporary")).FullName;
+                File.Copy(sandbox.DevicePath(uri), Path.Combine(temporary, "fromtemporary.jpg"));
+                var item = DeviceOperationHelper.CreateOperatingItem(uri, sandbox.Device);
+                var settings = new ImportTaskSettings { OperationType = OperationType.Import, Overwrite = true, TemporaryDirectory = temporary, GenerateTargetFileNameAction = (device, kind, key) => sandbox.LocalFolder };
+
+                DeviceTaskManager.Instance.StartCopyToLocal(new[] { item }, settings);
+                Sandbox.WaitFor(OperationType.Import);
+
+                Assert.Equal(ItemResult.Succeeded, item.Result);
+                Assert.Equal(File.ReadAllBytes(sandbox.DevicePath(uri)), File.ReadAllBytes(taken));
+            }
+        }
+
+        [Fact]
         public void DeletesTheSourcesAndAddsTheFilesToTheCollection()
         {
             using (var sandbox = new Sandbox())

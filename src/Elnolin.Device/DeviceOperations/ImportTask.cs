@@ -220,7 +220,7 @@ namespace Elnolin.DeviceOperations
                             operatingItem.FileName + operatingItem.Extension);
                         if (System.IO.File.Exists(name) && new System.IO.FileInfo(name).Length == operatingItem.FileSize)
                         {
-                            System.IO.File.Copy(name, fileName);
+                            System.IO.File.Copy(name, fileName, copyFileOption == NMDataServicesLib.NMDS_CopyFileOption.NMDS_ConfirmOverWrite);
                             filePath = fileName;
                         }
                     }
