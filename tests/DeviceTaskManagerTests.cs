@@ -153,6 +153,29 @@ namespace Elnolin.DeviceOperations.Tests
         }
 
         [Fact]
+        public void ATaskItsCallerCancelsBeforeItRunsFinishesOnce()
+        {
+            using (var sandbox = new Sandbox())
+            using (var gate = new ManualResetEventSlim())
+            {
+                var finished = 0;
+                try
+                {
+                    StartHeldImport(sandbox, "cancel before held", gate);
+                    var item = DeviceOperationHelper.CreateOperatingItem(sandbox.AddDeviceFile("DCIM/cancel before.jpg", 3000), sandbox.Device);
+                    Manager.StartCopyToTemporary(new[] { item }, paths => Interlocked.Increment(ref finished)).Cancel(false);
+                }
+                finally
+                {
+                    gate.Set();
+                }
+
+                Sandbox.WaitFor(OperationType.Import);
+                Assert.Equal(1, finished);
+            }
+        }
+
+        [Fact]
         public void ShutdownCancelsEveryTask()
         {
             using (var sandbox = new Sandbox())

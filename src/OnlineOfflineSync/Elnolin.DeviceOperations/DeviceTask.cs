@@ -186,7 +186,7 @@ namespace Elnolin.DeviceOperations
                     ReportStatus(TaskStatus.Finished, null);
                 }
 
-                if (Progress.IsCanceled)
+                if (hasMoreElements && Progress.IsCanceled)
                 {
                     hasMoreElements = false;
                     OnFinished();
