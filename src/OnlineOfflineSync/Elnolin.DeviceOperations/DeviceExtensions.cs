@@ -28,14 +28,17 @@ namespace Elnolin.DeviceOperations
             ServiceClient client = null;
             try
             {
-                if (serviceClient.ContainsKey(deviceUri))
+                lock (serviceClient)
                 {
-                    client = serviceClient[deviceUri];
-                }
-                else
-                {
-                    client = new ServiceClient(deviceUri);
-                    serviceClient.Add(deviceUri, client);
+                    if (serviceClient.ContainsKey(deviceUri))
+                    {
+                        client = serviceClient[deviceUri];
+                    }
+                    else
+                    {
+                        client = new ServiceClient(deviceUri);
+                        serviceClient.Add(deviceUri, client);
+                    }
                 }
             }
             catch (Exception ex)

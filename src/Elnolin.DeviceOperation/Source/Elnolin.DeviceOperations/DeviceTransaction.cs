@@ -57,7 +57,10 @@ namespace Elnolin.DeviceOperations
 
     protected override bool AddStartedItem(IOperatingMediaItem item)
     {
-      allItems.Remove(item);
+      lock (syncObj)
+      {
+        allItems.Remove(item);
+      }
       return false;
     }
 
