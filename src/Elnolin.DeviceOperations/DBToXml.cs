@@ -152,12 +152,20 @@ namespace Elnolin.DeviceOperations
             		return;
             	}
             	var collectionFileList = tempSyncNode.CollectionCacheList[0].FileList;
+                if (collectionFileList == null)
+                {
+                    tempSyncNode.CollectionCacheList[0].FileList = new List<DataLibrary.XmlHelp.collectionFile>();
+                }
 
                 var drivePK = (from drive in mediaLibrary.Entities.Drive
                                         where drive.DriveName == volumeUri.AbsoluteUri
-                                        select drive).FirstOrDefault().PKDrive;
+                                        select (long?)drive.PKDrive).FirstOrDefault();
+                if (drivePK == null)
+                {
+                    return;
+                }
 
-                var fileSet = CompiledFileQuery(mediaLibrary.Entities, drivePK);
+                var fileSet = CompiledFileQuery(mediaLibrary.Entities, drivePK.Value);
                 
                 var files = fileSet.ToList();
                 var tempFileList = new List<DataLibrary.XmlHelp.collectionFile>();
