@@ -398,6 +398,7 @@ namespace Elnolin.DeviceOperations
                             {
                                 var dirEntrySourceInfo = UriAccessFactory.GetAccessorForId<INMDSDirEntrySourceInfo>(directory, resStrUrl);
                                 string fileItemUri = dirEntrySourceInfo.GetUri();
+                                ComExtensions.IfNotNullInvoke(dirEntrySourceInfo, Marshal.ReleaseComObject);
                                 Trace.TraceInformation("DM ScanVolume file: " + fileItemUri);
                                 // skip the Thumbnails folder, these files are useless
                                 if (fileItemUri.ToUpperInvariant().Contains("DCIM/.THUMBNAILS"))
