@@ -52,10 +52,8 @@ namespace Elnolin.DeviceOperations
         throw new ArgumentNullException("operatingItem");
       }
 
-      if (this.transcoderInfo != null)
-      {
-        return this.transcoderInfo;
-      }
+      // each item has its own size, rotation and extension: release the previous item's profile
+      this.OnFinished();
 
       double rotation = 0;
       var profileFactory = new NMProfileFactoryGenericClass();
@@ -163,7 +161,7 @@ namespace Elnolin.DeviceOperations
           for (int i = 0; i < metadata.StreamCount; i++)
           {
             IPropertyContainer streamMetadata = metadata.GetStreamMetadata(i);
-            if (((string)streamMetadata.TryGetObject(propertyKeys[0])).Equals(StreamTypeVideo, StringComparison.OrdinalIgnoreCase))
+            if (((string)streamMetadata.TryGetObject(propertyKeys[2])).Equals(StreamTypeVideo, StringComparison.OrdinalIgnoreCase))
             {
               Dimension? dimension = streamMetadata.TryGetObject(propertyKeys[1]) as Dimension?;
               if (dimension != null && dimension.Value.Width > 0 && dimension.Value.Height > 0)
@@ -245,6 +243,7 @@ namespace Elnolin.DeviceOperations
         catch (Exception e)
         {
           MHStackTrace.Instance.Trace(e);
+          Marshal.ReleaseComObject(transcoderProfile);
           return null;
         }
 

@@ -122,6 +122,7 @@ namespace Elnolin.DeviceOperations
                     catch (Exception e)
                     {
                         Nero.Framework.MediaLibrary.Helper.MHStackTrace.Instance.Trace(e);
+                        Marshal.ReleaseComObject(profile);
                         return null;
                     }
 
@@ -148,7 +149,12 @@ namespace Elnolin.DeviceOperations
                     }
                 }
 
-                this.transcoderInfo = new TranscoderInfo(this.TargetExtension, string.Empty, profile) { SourceFileExtension = Path.GetExtension(operatingItem.Uri.AbsolutePath) };
+                this.transcoderInfo = new TranscoderInfo(this.TargetExtension, string.Empty, profile);
+            }
+
+            if (this.transcoderInfo != null)
+            {
+                this.transcoderInfo.SourceFileExtension = Path.GetExtension(operatingItem.Uri.AbsolutePath);
             }
 
             return this.transcoderInfo;
