@@ -552,7 +552,8 @@ namespace Elnolin.DeviceOperations
                 profileSettings.Height = 1080;
                 profileSettings.VideoBitrate = 6500000;
             }
-            else if (videoTranscoding == VideoTranscoding.OriginalResolution)
+
+            if (videoTranscoding == VideoTranscoding.OriginalResolution)
             {
                 try
                 {
