@@ -147,12 +147,15 @@ namespace Elnolin.DeviceOperations
 
           operatingItem.Result = this.Transcoder.SourceFile.Result;
           operatingItem.ResultFile = this.Transcoder.TargetUri;
-          this.Transcoder.DeleteTempFolder();
         }
         catch (Exception e)
         {
           MHStackTrace.Instance.Trace(e);
           operatingItem.Result = ItemResult.Failed;
+        }
+        finally
+        {
+          this.Transcoder.DeleteTempFolder();
         }
       }
        else if (operatingItem.TranscoderInfo == null)

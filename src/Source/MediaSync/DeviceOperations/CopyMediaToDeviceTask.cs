@@ -246,6 +246,11 @@ namespace Elnolin.DeviceOperations
 
                             SmmComponents.GlobalMetadataProvider.StoreMetadata(pathTo, fileProperties, lastWriteUtc);
                         }
+
+                        if (artwork != null)
+                        {
+                            artwork.Dispose();
+                        }
                     }
 
                     fileUri = new Uri(this.currentTranscoder.SourcePath);
