@@ -194,7 +194,9 @@ namespace Elnolin.DeviceOperations.Tests
                     using (var transcoder = new Transcoder(item, sandbox.Device, sandbox.Device.CurrentVolumeInfo.Uri, null, new TranscoderInfo(".mp3", "MP3", null), false, true))
                     {
                         transcoder.Start(true);
-                        Assert.True(System.Threading.Tasks.Task.Run(() => transcoder.WaitTranscodingFinished()).Wait(TimeSpan.FromSeconds(30)), "the transcoder was waited for forever");
+                        var waiter = new System.Threading.Thread(transcoder.WaitTranscodingFinished) { IsBackground = true };
+                        waiter.Start();
+                        Assert.True(waiter.Join(TimeSpan.FromSeconds(30)), "the transcoder was waited for forever");
                         Assert.Equal(ItemResult.TranscodingFailed, item.Result);
                     }
                 }
