@@ -104,7 +104,7 @@ namespace Elnolin.DeviceOperations
                         {
                             // For the best transcoding result use the original file from the database to normalize
                             pathToRequestedItem = Nero.MediaLibrary.MediaLibraries.LocalLibrary.Invoke(
-                                MediaLibrary => MediaLibrary.ObjectIdPathMapper.GetObjectIdFromWindowsBaseName(
+                                mediaLibrary => MediaLibrary.ObjectIdPathMapper.GetObjectIdFromWindowsBaseName(
                                     operatingItem.FileEntity.Folder.MediaObjectFolderId,
                                     operatingItem.FileEntity.FileName + operatingItem.FileEntity.Extension).GetPathToObject(), 
                                     DispatcherPriority.Normal);

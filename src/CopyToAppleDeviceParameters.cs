@@ -187,7 +187,7 @@ namespace Elnolin.DeviceOperations
                     }
                     else
                     {
-                        mediaPath = Nero.MediaLibrary.MediaLibraries.LocalLibrary.Invoke(IMediaPath =>
+                        mediaPath = Nero.MediaLibrary.MediaLibraries.LocalLibrary.Invoke(mediaLibrary =>
                             Nero.MediaLibrary.SmmComponents.PathMapper.GetPathToObject(Nero.Framework.MediaLibrary.MediaLibrary.ObjectIdPathMapper.GetObjectIdFromWindowsBaseName(item.FileEntity.Folder.MediaObjectFolderId, item.FileEntity.FileName + item.FileEntity.Extension)),
                             DispatcherPriority.Normal);
                     }
@@ -624,20 +624,19 @@ namespace Elnolin.DeviceOperations
                 return;
             }
 
-            int num, num2;
-            num = Math.Max(a, b);
-            num2 = Math.Min(a, b);
+            int max = Math.Max(a, b);
+            int min = Math.Min(a, b);
 
-            int remainder = num % num2;
+            int remainder = max % min;
             while (remainder != 0)
             {
-                var oldNum2 = num2;
-                num2 = remainder;
-                remainder = oldNum2 % num2;
+                var oldMin = min;
+                min = remainder;
+                remainder = oldMin % min;
             }
 
-            a = a / num2;
-            b = b / num2;
+            a = a / min;
+            b = b / min;
         }
 
         public override void OnTaskStarted()

@@ -148,7 +148,7 @@ namespace Elnolin.DeviceOperations
           {
             path =
               MediaLibraries.LocalLibrary.Invoke(
-                IMediaPath => SmmComponents.PathMapper.GetPathToObject(
+                mediaLibrary => SmmComponents.PathMapper.GetPathToObject(
                   Nero.Framework.MediaLibrary.MediaLibrary.ObjectIdPathMapper.GetObjectIdFromWindowsBaseName(
                     operatingItem.FileEntity.Folder.MediaObjectFolderId, operatingItem.FileEntity.FileName + operatingItem.FileEntity.Extension)),
                 DispatcherPriority.Normal);

@@ -356,10 +356,10 @@ namespace Elnolin.DeviceOperations
         {
             try
             {
-                INMCFStringEnumerator inmcfStringEnumerator = null;
+                INMCFStringEnumerator childIdEnumerator = null;
                 try
                 {
-                    inmcfStringEnumerator = directory.EnumChildrenIds((uint)NMDS_CHILD_ENUM_MODE_DEF.NMDS_CHILD_ENUM_ALL_CHILDREN);
+                    childIdEnumerator = directory.EnumChildrenIds((uint)NMDS_CHILD_ENUM_MODE_DEF.NMDS_CHILD_ENUM_ALL_CHILDREN);
                 }
                 catch (Exception exception)
                 {
@@ -369,15 +369,15 @@ namespace Elnolin.DeviceOperations
                     }
                 }
 
-                if (inmcfStringEnumerator != null)
+                if (childIdEnumerator != null)
                 {
-                    for (; inmcfStringEnumerator.MoveNext(); )
+                    for (; childIdEnumerator.MoveNext(); )
                     {
                         if (shouldCancel)
                         {
                             break;
                         }
-                        string resStrUrl = inmcfStringEnumerator.GetCurrent();
+                        string resStrUrl = childIdEnumerator.GetCurrent();
                         INMDSDirEntryBasicInfo dirEntryBasicInfo = UriAccessFactory.GetAccessorForId<INMDSDirEntryBasicInfo>(directory, resStrUrl);
                         if (dirEntryBasicInfo == null)
                         {
@@ -389,9 +389,9 @@ namespace Elnolin.DeviceOperations
                             if ((dirEntryBasicInfo.GetAttributes() & (uint)NMDS_DIR_ENTRY_ATTRIBS.NMDS_ATTRIB_IS_DIR) != 0)
                             {
                                 var directoryInfo = UriAccessFactory.GetAccessorForId<INMDSDirectory>(directory, resStrUrl);
-                                foreach (string chiledIdDoc in this.ScanDirectory(directoryInfo))
+                                foreach (string childFile in this.ScanDirectory(directoryInfo))
                                 {
-                                    yield return chiledIdDoc;
+                                    yield return childFile;
                                 }
                             }
                             else
@@ -415,7 +415,7 @@ namespace Elnolin.DeviceOperations
                         }
                     }
 
-                    inmcfStringEnumerator.IfNotNullInvoke(Marshal.ReleaseComObject);
+                    childIdEnumerator.IfNotNullInvoke(Marshal.ReleaseComObject);
                 }
             }
             finally

@@ -507,14 +507,14 @@ namespace Elnolin.DeviceOperations
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         private string GetTempTargetPath()
         {
-            var replacementString = string.Empty;
+            var tempTargetPath = string.Empty;
             try
             {
-                replacementString = Path.GetTempPath();
-                replacementString += Environment.TickCount.ToString(CultureInfo.InvariantCulture);
-                replacementString +=
+                tempTargetPath = Path.GetTempPath();
+                tempTargetPath += Environment.TickCount.ToString(CultureInfo.InvariantCulture);
+                tempTargetPath +=
                     Thread.CurrentThread.ManagedThreadId.ToString(CultureInfo.InvariantCulture);
-                Directory.CreateDirectory(replacementString);
+                Directory.CreateDirectory(tempTargetPath);
             }
             catch (Exception exception)
             {
@@ -522,7 +522,7 @@ namespace Elnolin.DeviceOperations
                 this.SetTranscodingFinished(false, NMT_ErrorCode.NMT_Error_Failed, NMT_PROGRESS_JOBSTATE.NMT_JOB_FAILED);
             }
 
-            return replacementString;
+            return tempTargetPath;
         }
 
         /// <summary>

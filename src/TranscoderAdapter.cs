@@ -965,7 +965,7 @@ namespace Elnolin.DeviceOperations
                 throw new ArgumentNullException("target");
             }
 
-            bool isPSP = false;
+            bool isProfileExisting = false;
             try
             {
                 int start2find = target.IndexOf("psp://", 0, StringComparison.CurrentCulture);
@@ -979,14 +979,14 @@ namespace Elnolin.DeviceOperations
                     profileFile += strProfileNormal;
                 }
 
-                isPSP = File.Exists(profileFile);
+                isProfileExisting = File.Exists(profileFile);
             }
             catch (Exception ex)
             {
                 MHStackTrace.Instance.Trace(ex);
             }
 
-            return isPSP;
+            return isProfileExisting;
 
             
         }
