@@ -582,7 +582,7 @@ namespace Elnolin.DeviceOperations
                         if (streamContainer != null)
                         {
                             Nero.Framework.SmmContracts.Dimension? dimension = streamContainer.TryGetObject(propKeys[0]) as Nero.Framework.SmmContracts.Dimension?;
-                            if (dimension.HasValue && dimension.HasValue && dimension.Value.Width > 0 && dimension.Value.Height > 0)
+                            if (dimension.HasValue && dimension.Value.Width > 0 && dimension.Value.Height > 0)
                             {
                                 profileSettings.Width = dimension.Value.Width;
                                 profileSettings.Height = dimension.Value.Height;

@@ -299,7 +299,7 @@ namespace Elnolin.DeviceOperations
           if (nmDSDirectory != null)
           {
             deviceInfo = UriAccessFactory.GetAccessorForId<DeviceConnectorLib.INMDevSWPDDeviceInfo>(nmDSDirectory, null);
-            if (deviceInfo != null && deviceInfo != null)
+            if (deviceInfo != null)
             {
               Dictionary<string, string> deviceIndexFolders = new Dictionary<string, string>();
 
@@ -535,11 +535,11 @@ namespace Elnolin.DeviceOperations
                 else
                 {
                   MetadataProvider metadata = MetadataProvider.Create(updateFile.FileUri);
-                  if (((BasicMetadataProvider)metadata).MediaKind != Nero.Framework.SmmContracts.MediaLibrary.MediaKind.Unspecified)
+                  if (metadata.MediaKind != Nero.Framework.SmmContracts.MediaLibrary.MediaKind.Unspecified)
                   {
                     updateFile.Metadata = metadata;
-                    newFileSize = ((BasicMetadataProvider)updateFile.Metadata).FileSize;
-                    newFileModificationTime = ((BasicMetadataProvider)updateFile.Metadata).FileModificationTime;
+                    newFileSize = updateFile.Metadata.FileSize;
+                    newFileModificationTime = updateFile.Metadata.FileModificationTime;
                   }
                 }
 
@@ -699,10 +699,10 @@ namespace Elnolin.DeviceOperations
           folder.PKFolder,
           LibraryPathHelper.GetFileNamePart(fileUpdateInfo.FileUri),
           LibraryPathHelper.GetExtensionPart(fileUpdateInfo.FileUri),
-          ((BasicMetadataProvider)fileUpdateInfo.Metadata).FileSize,
+          fileUpdateInfo.Metadata.FileSize,
           fileInfo.LastWriteTimeUtc,
           fileInfo.CreationTimeUtc,
-          ((BasicMetadataProvider)fileUpdateInfo.Metadata).MediaKind.ToString(),
+          fileUpdateInfo.Metadata.MediaKind.ToString(),
           fileSystem.GetLocalizedFolderName(directoryUri),
           MediaLibrary.GenerateGuid(),
           DateTime.Now);
@@ -750,8 +750,7 @@ namespace Elnolin.DeviceOperations
 
       if (localFile.ThumbnailState == ThumbnailState.Complete)
       {
-        ThumbnailExtraction thumbnailExtractionMode;
-        thumbnailExtractionMode = localFile.Uri.GetThumbnailExtractionMode();
+        ThumbnailExtraction thumbnailExtractionMode = localFile.Uri.GetThumbnailExtractionMode();
 
         MediaObjectId localFileMather = MediaLibrary.ObjectIdPathMapper.GetObjectIdFromWindowsBaseName(
             localFile.Folder.MediaObjectFolderId,

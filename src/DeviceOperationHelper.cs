@@ -52,8 +52,7 @@ namespace Elnolin.DeviceOperations
             CopyResult result = new CopyResult();
             try
             {
-                string newLocation = string.Empty;
-                newLocation = device.CopyFile(source, target, mediaItem, options, progress);
+                string newLocation = device.CopyFile(source, target, mediaItem, options, progress);
                 result.Result = ItemResult.Succeeded;
                 if (!string.IsNullOrEmpty(newLocation))
                 {

@@ -1022,11 +1022,9 @@ namespace Elnolin.DeviceOperations
                     {
                         if (transProgress.GetChildProgressCount() > 0)
                         {
-                            INMTranscoderProgress childProgress = null;
-                            childProgress = transProgress.GetChildProgress(0);
+                            INMTranscoderProgress childProgress = transProgress.GetChildProgress(0);
                             INMTranscoderOptions childOptions = childProgress.GetProgressOptions();
-                            INMTranscoderProgressOptionErrorReport childErrorReporter = null;
-                            childErrorReporter = childOptions.GetOption("NMT.Option.Error.Report..{B009C759-BB1F-4619-918D-8EC4B6532A24}") as INMTranscoderProgressOptionErrorReport;
+                            INMTranscoderProgressOptionErrorReport childErrorReporter = childOptions.GetOption("NMT.Option.Error.Report..{B009C759-BB1F-4619-918D-8EC4B6532A24}") as INMTranscoderProgressOptionErrorReport;
                             jobResult.ChildErrorCode = childErrorReporter.GetErrorCode();
                             jobResult.ChildJobState = childProgress.GetJobState();
                             Marshal.ReleaseComObject(childProgress);
