@@ -146,7 +146,7 @@ namespace Elnolin.DeviceOperations
                 TargetDevice.SetWPDCallback(WPDProgress);
 
                 // Copy
-                CopyResult copyResult = DeviceOperationHelper.Copy(this.TargetDevice, fileUri, targetUri, operatingItem.MediaItem, 4, Progress);
+                CopyResult copyResult = DeviceOperationHelper.Copy(this.TargetDevice, fileUri, targetUri, operatingItem.MediaItem, (int)NMDataServicesLib.NMDS_CopyFileOption.NMDS_ConfirmOverWrite, Progress);
                 operatingItem.Result = copyResult.Result;
                 if (copyResult.Result != ItemResult.Succeeded)
                 {

@@ -166,9 +166,8 @@ namespace Elnolin.DeviceOperations
 
           if (operatingItem.Device != null)
           {
-             int flags = 4;
             operatingItem.Device.CopyFile(operatingItem.Uri, operatingItem.ResultFile,
-                                           operatingItem.MediaItem, flags, this.Progress);
+                                           operatingItem.MediaItem, (int)NMDS_CopyFileOption.NMDS_ConfirmOverWrite, this.Progress);
           }
           else if (operatingItem.Uri != operatingItem.ResultFile)
           {

@@ -322,7 +322,7 @@ namespace Elnolin.DeviceOperations
                       }
                       else if (!deviceScannerWhitelist.Split(':').ToList().Contains(NeroMediaHome))
                       {
-                        deviceScannerWhitelist = deviceScannerWhitelist.TrimEnd(':') + ":" + "Nero MediaHome" + ":";
+                        deviceScannerWhitelist = deviceScannerWhitelist.TrimEnd(':') + ":" + NeroMediaHome + ":";
                       }
 
                       deviceInfo.SetScanList(index, deviceScannerWhitelist.TrimEnd(':') + ":");
